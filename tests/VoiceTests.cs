@@ -51,6 +51,14 @@ public class VoiceTests
         Assert.Equal("listen:False", qa.Where(e => e.StartsWith("listen:")).Last());
     }
 
+    // Служба против другого адреса портала; после теста — снова общая заглушка.
+    static async Task WithApi(string api, Func<Task> test)
+    {
+        Environment.SetEnvironmentVariable("TELREVIO_API", api);
+        try { await test(); }
+        finally { Environment.SetEnvironmentVariable("TELREVIO_API", TestSetup.Api); }
+    }
+
     [Fact]
     public async Task ClosedPortReportsStatusAndDoesNotListen()
     {
@@ -58,16 +66,35 @@ public class VoiceTests
         port.Start();
         var closed = $"http://127.0.0.1:{((IPEndPoint)port.LocalEndpoint).Port}";
         port.Stop();
-        Environment.SetEnvironmentVariable("TELREVIO_API", closed);
-        try
+        await WithApi(closed, async () =>
         {
             using var vs = new VoiceService();
             var q = Watch(vs);
             await vs.StartListenAsync(101);
             Assert.False(vs.Listening);
             Assert.Equal(["status:Не удалось подключиться к эфиру группы 101."], q);
-        }
-        finally { Environment.SetEnvironmentVariable("TELREVIO_API", TestSetup.Api); }
+        });
+    }
+
+    [Fact]
+    public async Task DroppedLinkEndsListening()
+    {
+        await using var portal = PortalStub.Build(["--urls", "http://127.0.0.1:0"]);
+        await portal.StartAsync();
+        await WithApi(portal.Urls.First(), async () =>
+        {
+            using var vs = new VoiceService();
+            var q = Watch(vs);
+            await vs.StartListenAsync(101);
+            Assert.True(vs.Listening);
+
+            await portal.StopAsync(new CancellationToken(true));
+            await Until(() => q.Contains("listen:False"));
+
+            Assert.False(vs.Listening);
+            Assert.Contains("talker:", q);
+            Assert.Equal("status:Связь с эфиром прервана.", q.Last());
+        });
     }
 
     [Fact]
