@@ -127,7 +127,7 @@ public partial class SoftRadioPage : Page
     {
         if (e.Key is not (Key.Enter or Key.Space)) return;
         e.Handled = true;
-        await EndPtt();
+        if (_byKey) await EndPtt();
     }
     /// 'KeyUp' может не прийти, если фокус увели (окно потеряло активность или Alt+Tab): иначе передача залипнет навсегда.
     private async void Ptt_LostFocus(object sender, KeyboardFocusChangedEventArgs e)
