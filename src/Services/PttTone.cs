@@ -52,7 +52,7 @@ public static class PttTone
             {
                 using var stream = new RawSourceWaveStream(new MemoryStream(pcm.ToArray()),
                     new WaveFormat(16000, 16, 1));
-                using var o = new WaveOutEvent();
+                using var o = new WaveOut();
                 o.Init(stream);
                 o.Play();
                 while (o.PlaybackState == PlaybackState.Playing) Thread.Sleep(10);
